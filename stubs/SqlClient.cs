@@ -10,6 +10,8 @@ namespace System.Data.SqlClient
 {
     public class SqlConnection : SqliteConnection
     {
+        private static readonly string Schema = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Organizer.sql"));
+
         public SqlConnection(string connectionString)
             : base("Data Source=" + new DbConnectionStringBuilder { ConnectionString = connectionString }["Initial Catalog"] + ".db")
         {
@@ -20,7 +22,7 @@ namespace System.Data.SqlClient
             base.Open();
             using (SqliteCommand schema = CreateCommand())
             {
-                schema.CommandText = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Organizer.sql"));
+                schema.CommandText = Schema;
                 schema.ExecuteNonQuery();
             }
         }
