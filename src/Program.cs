@@ -20,8 +20,6 @@ namespace Server
 
         }
 
-        string AnswerServer { get; set; }
-
         public void StartListening()
         {
             // Establish the local endpoint for the socket.  
@@ -83,6 +81,7 @@ namespace Server
         public void ReadCallback(IAsyncResult ar)
         {
             string[] str;
+            string AnswerServer;
 
             // Retrieve the state object and the handler socket  
             // from the asynchronous state object.  
