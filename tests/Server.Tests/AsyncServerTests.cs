@@ -30,13 +30,13 @@ namespace Server.Tests
             for (int i = 0; i < parts.Length; i++)
             {
                 if (i > 0) Thread.Sleep(200);
-                stream.Write(Encoding.ASCII.GetBytes(parts[i]));
+                stream.Write(Encoding.UTF8.GetBytes(parts[i]));
             }
             StringBuilder reply = new StringBuilder();
             byte[] buffer = new byte[1024];
             for (int read; (read = stream.Read(buffer)) > 0;)
             {
-                reply.Append(Encoding.ASCII.GetString(buffer, 0, read));
+                reply.Append(Encoding.UTF8.GetString(buffer, 0, read));
             }
             return reply.ToString();
         }
@@ -63,7 +63,7 @@ namespace Server.Tests
 
         private static Contact AddContact(string login)
         {
-            var reply = Lists(Send(Message("CC", login, "pw", new Contact(0, "Ann", "A", "Smith", "123"))));
+            var reply = Lists(Send(Message("CC", login, "pw", new Contact(0, "Änn", "A", "Smith", "123"))));
             Assert.Equal("CC", reply.Code);
             return Assert.Single(reply.Contacts);
         }
@@ -97,7 +97,7 @@ namespace Server.Tests
         public void CreateContactAnswersCCWithIt()
         {
             Contact contact = AddContact(Register());
-            Assert.Equal(("Ann", "A", "Smith", "123"), (contact.Name, contact.Vname, contact.Sname, contact.Number));
+            Assert.Equal(("Änn", "A", "Smith", "123"), (contact.Name, contact.Vname, contact.Sname, contact.Number));
         }
 
         [Fact]
