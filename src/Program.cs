@@ -89,7 +89,17 @@ namespace Server
             Socket handler = state.workSocket;
 
             // Read data from the client socket.   
-            int bytesRead = handler.EndReceive(ar);
+            int bytesRead;
+            try
+            {
+                bytesRead = handler.EndReceive(ar);
+            }
+            catch (SocketException e)
+            {
+                Console.WriteLine(e);
+                handler.Close();
+                return;
+            }
 
             if (bytesRead > 0)
             {
@@ -115,6 +125,7 @@ namespace Server
                             catch (Exception e)
                             {
                                 Console.WriteLine(e);
+                                Send(handler, "XX#");
                             }
                             break;
                         }
@@ -129,6 +140,7 @@ namespace Server
                             catch (Exception e)
                             {
                                 Console.WriteLine(e);
+                                Send(handler, "XX#");
                             }
                             break;
                         }
@@ -147,6 +159,7 @@ namespace Server
                             catch (Exception e)
                             {
                                 Console.WriteLine(e);
+                                Send(handler, "XX#");
                             }
                             break;
                         }
@@ -165,6 +178,7 @@ namespace Server
                             catch (Exception e)
                             {
                                 Console.WriteLine(e);
+                                Send(handler, "XX#");
                             }
                             break;
                         }
@@ -183,6 +197,7 @@ namespace Server
                             catch (Exception e)
                             {
                                 Console.WriteLine(e);
+                                Send(handler, "XX#");
                             }
                             break;
                         }
@@ -201,6 +216,7 @@ namespace Server
                             catch (Exception e)
                             {
                                 Console.WriteLine(e);
+                                Send(handler, "XX#");
                             }
                             break;
                         }
@@ -219,6 +235,7 @@ namespace Server
                             catch (Exception e)
                             {
                                 Console.WriteLine(e);
+                                Send(handler, "XX#");
                             }
                             break;
                         }
@@ -237,6 +254,7 @@ namespace Server
                             catch (Exception e)
                             {
                                 Console.WriteLine(e);
+                                Send(handler, "XX#");
                             }
                             break;
                         }
@@ -245,6 +263,10 @@ namespace Server
                         new AsyncCallback(ReadCallback), state);
                         break;
                 }
+            }
+            else
+            {
+                handler.Close();
             }
         }
 

@@ -157,6 +157,7 @@ namespace Server.Tests
             Meet meet = AddMeet(login);
             Assert.Equal("UE#", Send(Message("LI", login, "pw")));
             Assert.Equal("NU#", Send(Message("LU", login, "wrong")));
+            Assert.Equal("XX#", Send("LU#" + JsonConvert.SerializeObject(login)));
             Assert.Equal("NU#", Send(Message("UC", login, "wrong", contact)));
             Assert.Equal("XX#", Send(Message("DC", Register(), "pw", contact)));
             Send(Message("DM", login, "pw", meet));
@@ -164,9 +165,12 @@ namespace Server.Tests
         }
 
         [Fact]
-        public void MessageInPiecesIsAnswered()
+        public void MessageInPiecesIsAnsweredAfterADroppedClient()
         {
             string login = Register();
+            TcpClient dropped = new TcpClient();
+            dropped.Connect(Dns.GetHostEntry(Dns.GetHostName()).AddressList[0], 11000);
+            dropped.Client.Close(0);
             string message = Message("LU", login, "pw");
             Assert.Equal("UL#[]#[]", Send(message.Substring(0, 1), message.Substring(1)));
         }
