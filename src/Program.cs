@@ -107,7 +107,7 @@ namespace Server
                 state.sb.Append(Encoding.UTF8.GetString(
                     state.buffer, 0, bytesRead));
 
-                str = state.sb.ToString().Split('#');
+                str = state.sb.ToString().Split('#', 4);
                 switch (str[0])
                 {
                     case ("LU"):
