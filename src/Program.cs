@@ -305,7 +305,7 @@ namespace Server
         {
             List<Contact> contact = new List<Contact>();
             List<Meet> meet = new List<Meet>();
-            SqlConnection conn = new SqlConnection(@"Data Source=(localdb)\MSSQLLocalDB;
+            using SqlConnection conn = new SqlConnection(@"Data Source=(localdb)\MSSQLLocalDB;
                 Initial Catalog=Organizer;Integrated Security=True;Pooling=False");
             conn.Open();
             int idUser = 0;
@@ -373,7 +373,7 @@ namespace Server
 
         private String InsertUser(string login, string pass)
         {
-            SqlConnection conn = new SqlConnection(@"Data Source=(localdb)\MSSQLLocalDB;
+            using SqlConnection conn = new SqlConnection(@"Data Source=(localdb)\MSSQLLocalDB;
                 Initial Catalog=Organizer;Integrated Security=True;Pooling=False");
             conn.Open();
 
@@ -410,7 +410,7 @@ namespace Server
 
         private String InsertContact(string login, string pass, Contact contact)
         {
-            SqlConnection conn = new SqlConnection(@"Data Source=(localdb)\MSSQLLocalDB;
+            using SqlConnection conn = new SqlConnection(@"Data Source=(localdb)\MSSQLLocalDB;
                 Initial Catalog=Organizer;Integrated Security=True;Pooling=False");
             conn.Open();
             int idUser = 0;
@@ -455,7 +455,7 @@ namespace Server
         }
         private String InsertMeet(string login, string pass, Meet meet)
         {
-            SqlConnection conn = new SqlConnection(@"Data Source=(localdb)\MSSQLLocalDB;
+            using SqlConnection conn = new SqlConnection(@"Data Source=(localdb)\MSSQLLocalDB;
                 Initial Catalog=Organizer;Integrated Security=True;Pooling=False");
             conn.Open();
             int idUser = 0;
@@ -500,7 +500,7 @@ namespace Server
         }
         private String UpdateContact(string login, string pass, Contact contact)
         {
-            SqlConnection conn = new SqlConnection(@"Data Source=(localdb)\MSSQLLocalDB;
+            using SqlConnection conn = new SqlConnection(@"Data Source=(localdb)\MSSQLLocalDB;
                 Initial Catalog=Organizer;Integrated Security=True;Pooling=False");
             conn.Open();
             int idUser = 0;
@@ -546,7 +546,7 @@ namespace Server
         }
         private String UpdateMeet(string login, string pass, Meet meet)
         {
-            SqlConnection conn = new SqlConnection(@"Data Source=(localdb)\MSSQLLocalDB;
+            using SqlConnection conn = new SqlConnection(@"Data Source=(localdb)\MSSQLLocalDB;
                 Initial Catalog=Organizer;Integrated Security=True;Pooling=False");
             conn.Open();
             int idUser = 0;
@@ -590,7 +590,7 @@ namespace Server
         }
         private String DeleteContact(string login, string pass, Contact contact)
         {
-            SqlConnection conn = new SqlConnection(@"Data Source=(localdb)\MSSQLLocalDB;
+            using SqlConnection conn = new SqlConnection(@"Data Source=(localdb)\MSSQLLocalDB;
                 Initial Catalog=Organizer;Integrated Security=True;Pooling=False");
             conn.Open();
             int idUser = 0;
@@ -631,7 +631,7 @@ namespace Server
         }
         private String DeleteMeet(string login, string pass, Meet meet)
         {
-            SqlConnection conn = new SqlConnection(@"Data Source=(localdb)\MSSQLLocalDB;
+            using SqlConnection conn = new SqlConnection(@"Data Source=(localdb)\MSSQLLocalDB;
                 Initial Catalog=Organizer;Integrated Security=True;Pooling=False");
             conn.Open();
             int idUser = 0;

@@ -13,9 +13,13 @@ namespace System.Data.SqlClient
         private static readonly string Schema = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Organizer.sql"));
 
         public SqlConnection(string connectionString)
-            : base("Data Source=" + new DbConnectionStringBuilder { ConnectionString = connectionString }["Initial Catalog"] + ".db")
+            : base(Sqlite(new DbConnectionStringBuilder { ConnectionString = connectionString }))
         {
         }
+
+        // Initial Catalog names the file; Pooling=False closes the file with the connection, as it does the server's.
+        private static string Sqlite(DbConnectionStringBuilder given) =>
+            "Data Source=" + given["Initial Catalog"] + ".db;Pooling=" + given["Pooling"];
 
         public override void Open()
         {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -91,6 +92,8 @@ namespace Server.Tests
             Assert.Equal("UL", reply.Code);
             Assert.Equal("Smith", Assert.Single(reply.Contacts).Sname);
             Assert.Equal("Lunch", Assert.Single(reply.Meets).Title);
+            // Each database connection is closed once the server has answered.
+            Assert.DoesNotContain(Directory.GetFiles("/proc/self/fd"), fd => new FileInfo(fd).LinkTarget?.EndsWith("Organizer.db") == true);
         }
 
         [Fact]
