@@ -569,13 +569,14 @@ namespace Server
                 reader.Close();
             }
 
-            string insert = "UPDATE Meet SET ID_User = @idUser, Title = @title, Name = @name, Vname = @vname WHERE ID = @id AND ID_User = @idUser";
+            string insert = "UPDATE Meet SET ID_User = @idUser, Title = @title, Name = @name, Vname = @vname, Date = @date WHERE ID = @id AND ID_User = @idUser";
             using (SqlCommand command = new SqlCommand(insert, conn))
             {
                 command.Parameters.AddWithValue("@idUser", idUser);
                 command.Parameters.AddWithValue("@title", meet.Title ?? string.Empty);
                 command.Parameters.AddWithValue("@name", meet.Name ?? string.Empty);
                 command.Parameters.AddWithValue("@vname", meet.Vname ?? string.Empty);
+                command.Parameters.AddWithValue("@date", meet.Date ?? string.Empty);
                 command.Parameters.AddWithValue("@id", meet.ID);
                 int number = command.ExecuteNonQuery();
                 if (number > 0)

@@ -127,9 +127,11 @@ namespace Server.Tests
             string login = Register();
             Meet meet = AddMeet(login);
             meet.Title = "Dinner";
+            meet.Date = "2026-12-31";
             var reply = Lists(Send(Message("UM", login, "pw", meet)));
             Assert.Equal("MU", reply.Code);
-            Assert.Equal("Dinner", Assert.Single(reply.Meets).Title);
+            Meet changed = Assert.Single(reply.Meets);
+            Assert.Equal(("Dinner", "2026-12-31"), (changed.Title, changed.Date));
         }
 
         [Fact]
