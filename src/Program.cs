@@ -377,10 +377,9 @@ namespace Server
                 Initial Catalog=Organizer;Integrated Security=True;Pooling=False");
             conn.Open();
 
-            using (SqlCommand command = new SqlCommand("SELECT * FROM Users WHERE Users.Login = @login AND Users.Pass = @pass", conn))
+            using (SqlCommand command = new SqlCommand("SELECT * FROM Users WHERE Users.Login = @login", conn))
             {
                 command.Parameters.AddWithValue("@login", login ?? string.Empty);
-                command.Parameters.AddWithValue("@pass", pass ?? string.Empty);
                 SqlDataReader reader = command.ExecuteReader();
                 if (reader.HasRows)
                 {

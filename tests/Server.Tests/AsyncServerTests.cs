@@ -160,7 +160,7 @@ namespace Server.Tests
             string login = Register();
             Contact contact = AddContact(login);
             Meet meet = AddMeet(login);
-            Assert.Equal("UE#", Send(Message("LI", login, "pw")));
+            Assert.Equal("UE#", Send(Message("LI", login, "other")));
             Assert.Equal("NU#", Send(Message("LU", login, "wrong")));
             Assert.Equal("XX#", Send("LU#" + JsonConvert.SerializeObject(login)));
             Assert.Equal("NU#", Send(Message("UC", login, "wrong", contact)));
