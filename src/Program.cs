@@ -80,7 +80,7 @@ namespace Server
 
         public void ReadCallback(IAsyncResult ar)
         {
-            string[] str;
+            string[] fields;
             string AnswerServer;
 
             // Retrieve the state object and the handler socket  
@@ -107,20 +107,20 @@ namespace Server
                 state.sb.Append(Encoding.UTF8.GetString(
                     state.buffer, 0, bytesRead));
 
-                str = state.sb.ToString().Split('#', 4);
-                switch (str[0])
+                fields = state.sb.ToString().Split('#', 4);
+                switch (fields[0])
                 {
                     case ("LU"):
                         {
                             try
                             {
-                                AnswerServer = SelectIn(JsonConvert.DeserializeObject<string>(str[1]), JsonConvert.DeserializeObject<string>(str[2]));
+                                AnswerServer = SelectIn(JsonConvert.DeserializeObject<string>(fields[1]), JsonConvert.DeserializeObject<string>(fields[2]));
                                 if (AnswerServer != "NU#")
                                 {
-                                    AnswerServer = "UL#" + SelectIn(JsonConvert.DeserializeObject<string>(str[1]), JsonConvert.DeserializeObject<string>(str[2]));
+                                    AnswerServer = "UL#" + SelectIn(JsonConvert.DeserializeObject<string>(fields[1]), JsonConvert.DeserializeObject<string>(fields[2]));
                                 }
                                 Send(handler, AnswerServer);
-                                Console.WriteLine("User: " + JsonConvert.DeserializeObject<string>(str[1]) + " - logined");
+                                Console.WriteLine("User: " + JsonConvert.DeserializeObject<string>(fields[1]) + " - logined");
                             }
                             catch (Exception e)
                             {
@@ -133,9 +133,9 @@ namespace Server
                         {
                             try
                             {
-                                AnswerServer = InsertUser(JsonConvert.DeserializeObject<string>(str[1]), JsonConvert.DeserializeObject<string>(str[2]));
+                                AnswerServer = InsertUser(JsonConvert.DeserializeObject<string>(fields[1]), JsonConvert.DeserializeObject<string>(fields[2]));
                                 Send(handler, AnswerServer);
-                                Console.WriteLine("User: " + JsonConvert.DeserializeObject<string>(str[1]) + " - created");
+                                Console.WriteLine("User: " + JsonConvert.DeserializeObject<string>(fields[1]) + " - created");
                             }
                             catch (Exception e)
                             {
@@ -148,13 +148,13 @@ namespace Server
                         {
                             try
                             {
-                                AnswerServer = InsertContact(JsonConvert.DeserializeObject<string>(str[1]), JsonConvert.DeserializeObject<string>(str[2]), JsonConvert.DeserializeObject<Contact>(str[3]));
+                                AnswerServer = InsertContact(JsonConvert.DeserializeObject<string>(fields[1]), JsonConvert.DeserializeObject<string>(fields[2]), JsonConvert.DeserializeObject<Contact>(fields[3]));
                                 if (AnswerServer.Equals("CC#"))
                                 {
-                                    AnswerServer = "CC#" + SelectIn(JsonConvert.DeserializeObject<string>(str[1]), JsonConvert.DeserializeObject<string>(str[2]));
+                                    AnswerServer = "CC#" + SelectIn(JsonConvert.DeserializeObject<string>(fields[1]), JsonConvert.DeserializeObject<string>(fields[2]));
                                 }
                                 Send(handler, AnswerServer);
-                                Console.WriteLine("User: " + JsonConvert.DeserializeObject<string>(str[1]) + " - created Contact");
+                                Console.WriteLine("User: " + JsonConvert.DeserializeObject<string>(fields[1]) + " - created Contact");
                             }
                             catch (Exception e)
                             {
@@ -167,13 +167,13 @@ namespace Server
                         {
                             try
                             {
-                                AnswerServer = InsertMeet(JsonConvert.DeserializeObject<string>(str[1]), JsonConvert.DeserializeObject<string>(str[2]), JsonConvert.DeserializeObject<Meet>(str[3]));
+                                AnswerServer = InsertMeet(JsonConvert.DeserializeObject<string>(fields[1]), JsonConvert.DeserializeObject<string>(fields[2]), JsonConvert.DeserializeObject<Meet>(fields[3]));
                                 if (AnswerServer.Equals("MC#"))
                                 {
-                                    AnswerServer = "MC#" + SelectIn(JsonConvert.DeserializeObject<string>(str[1]), JsonConvert.DeserializeObject<string>(str[2]));
+                                    AnswerServer = "MC#" + SelectIn(JsonConvert.DeserializeObject<string>(fields[1]), JsonConvert.DeserializeObject<string>(fields[2]));
                                 }
                                 Send(handler, AnswerServer);
-                                Console.WriteLine("User: " + JsonConvert.DeserializeObject<string>(str[1]) + " - created Meet");
+                                Console.WriteLine("User: " + JsonConvert.DeserializeObject<string>(fields[1]) + " - created Meet");
                             }
                             catch (Exception e)
                             {
@@ -186,13 +186,13 @@ namespace Server
                         {
                             try
                             {
-                                AnswerServer = UpdateContact(JsonConvert.DeserializeObject<string>(str[1]), JsonConvert.DeserializeObject<string>(str[2]), JsonConvert.DeserializeObject<Contact>(str[3]));
+                                AnswerServer = UpdateContact(JsonConvert.DeserializeObject<string>(fields[1]), JsonConvert.DeserializeObject<string>(fields[2]), JsonConvert.DeserializeObject<Contact>(fields[3]));
                                 if (AnswerServer.Equals("CU#"))
                                 {
-                                    AnswerServer = "CU#" + SelectIn(JsonConvert.DeserializeObject<string>(str[1]), JsonConvert.DeserializeObject<string>(str[2]));
+                                    AnswerServer = "CU#" + SelectIn(JsonConvert.DeserializeObject<string>(fields[1]), JsonConvert.DeserializeObject<string>(fields[2]));
                                 }
                                 Send(handler, AnswerServer);
-                                Console.WriteLine("User: " + JsonConvert.DeserializeObject<string>(str[1]) + " - changed Contact");
+                                Console.WriteLine("User: " + JsonConvert.DeserializeObject<string>(fields[1]) + " - changed Contact");
                             }
                             catch (Exception e)
                             {
@@ -205,13 +205,13 @@ namespace Server
                         {
                             try
                             {
-                                AnswerServer = UpdateMeet(JsonConvert.DeserializeObject<string>(str[1]), JsonConvert.DeserializeObject<string>(str[2]), JsonConvert.DeserializeObject<Meet>(str[3]));
+                                AnswerServer = UpdateMeet(JsonConvert.DeserializeObject<string>(fields[1]), JsonConvert.DeserializeObject<string>(fields[2]), JsonConvert.DeserializeObject<Meet>(fields[3]));
                                 if (AnswerServer.Equals("MU#"))
                                 {
-                                    AnswerServer = "MU#" + SelectIn(JsonConvert.DeserializeObject<string>(str[1]), JsonConvert.DeserializeObject<string>(str[2]));
+                                    AnswerServer = "MU#" + SelectIn(JsonConvert.DeserializeObject<string>(fields[1]), JsonConvert.DeserializeObject<string>(fields[2]));
                                 }
                                 Send(handler, AnswerServer);
-                                Console.WriteLine("User: " + JsonConvert.DeserializeObject<string>(str[1]) + " - changed Meet");
+                                Console.WriteLine("User: " + JsonConvert.DeserializeObject<string>(fields[1]) + " - changed Meet");
                             }
                             catch (Exception e)
                             {
@@ -224,13 +224,13 @@ namespace Server
                         {
                             try
                             {
-                                AnswerServer = DeleteContact(JsonConvert.DeserializeObject<string>(str[1]), JsonConvert.DeserializeObject<string>(str[2]), JsonConvert.DeserializeObject<Contact>(str[3]));
+                                AnswerServer = DeleteContact(JsonConvert.DeserializeObject<string>(fields[1]), JsonConvert.DeserializeObject<string>(fields[2]), JsonConvert.DeserializeObject<Contact>(fields[3]));
                                 if (AnswerServer.Equals("CD#"))
                                 {
-                                    AnswerServer = "CD#" + SelectIn(JsonConvert.DeserializeObject<string>(str[1]), JsonConvert.DeserializeObject<string>(str[2]));
+                                    AnswerServer = "CD#" + SelectIn(JsonConvert.DeserializeObject<string>(fields[1]), JsonConvert.DeserializeObject<string>(fields[2]));
                                 }
                                 Send(handler, AnswerServer);
-                                Console.WriteLine("User: " + JsonConvert.DeserializeObject<string>(str[1]) + " - deleted Contact");
+                                Console.WriteLine("User: " + JsonConvert.DeserializeObject<string>(fields[1]) + " - deleted Contact");
                             }
                             catch (Exception e)
                             {
@@ -243,13 +243,13 @@ namespace Server
                         {
                             try
                             {
-                                AnswerServer = DeleteMeet(JsonConvert.DeserializeObject<string>(str[1]), JsonConvert.DeserializeObject<string>(str[2]), JsonConvert.DeserializeObject<Meet>(str[3]));
+                                AnswerServer = DeleteMeet(JsonConvert.DeserializeObject<string>(fields[1]), JsonConvert.DeserializeObject<string>(fields[2]), JsonConvert.DeserializeObject<Meet>(fields[3]));
                                 if (AnswerServer.Equals("MD#"))
                                 {
-                                    AnswerServer = "MD#" + SelectIn(JsonConvert.DeserializeObject<string>(str[1]), JsonConvert.DeserializeObject<string>(str[2]));
+                                    AnswerServer = "MD#" + SelectIn(JsonConvert.DeserializeObject<string>(fields[1]), JsonConvert.DeserializeObject<string>(fields[2]));
                                 }
                                 Send(handler, AnswerServer);
-                                Console.WriteLine("User: " + JsonConvert.DeserializeObject<string>(str[1]) + " - deleted Meet");
+                                Console.WriteLine("User: " + JsonConvert.DeserializeObject<string>(fields[1]) + " - deleted Meet");
                             }
                             catch (Exception e)
                             {
