@@ -523,8 +523,8 @@ namespace Server
                 reader.Close();
             }
 
-            string insert = "UPDATE Contact SET ID_User = @idUser, Name = @name, Vname = @vname, Sname = @sname, Number = @number WHERE ID = @id AND ID_User = @idUser";
-            using (SqlCommand command = new SqlCommand(insert, conn))
+            string update = "UPDATE Contact SET ID_User = @idUser, Name = @name, Vname = @vname, Sname = @sname, Number = @number WHERE ID = @id AND ID_User = @idUser";
+            using (SqlCommand command = new SqlCommand(update, conn))
             {
                 command.Parameters.AddWithValue("@idUser", idUser);
                 command.Parameters.AddWithValue("@name", contact.Name ?? string.Empty);
@@ -568,8 +568,8 @@ namespace Server
                 reader.Close();
             }
 
-            string insert = "UPDATE Meet SET ID_User = @idUser, Title = @title, Name = @name, Vname = @vname, Date = @date WHERE ID = @id AND ID_User = @idUser";
-            using (SqlCommand command = new SqlCommand(insert, conn))
+            string update = "UPDATE Meet SET ID_User = @idUser, Title = @title, Name = @name, Vname = @vname, Date = @date WHERE ID = @id AND ID_User = @idUser";
+            using (SqlCommand command = new SqlCommand(update, conn))
             {
                 command.Parameters.AddWithValue("@idUser", idUser);
                 command.Parameters.AddWithValue("@title", meet.Title ?? string.Empty);
@@ -613,8 +613,8 @@ namespace Server
                 reader.Close();
             }
 
-            string insert = "DELETE FROM Contact WHERE ID = @id AND ID_User = @idUser";
-            using (SqlCommand command = new SqlCommand(insert, conn))
+            string delete = "DELETE FROM Contact WHERE ID = @id AND ID_User = @idUser";
+            using (SqlCommand command = new SqlCommand(delete, conn))
             {
                 command.Parameters.AddWithValue("@id", contact.ID);
                 command.Parameters.AddWithValue("@idUser", idUser);
@@ -654,8 +654,8 @@ namespace Server
                 reader.Close();
             }
 
-            string insert = "DELETE FROM Meet WHERE ID = @id AND ID_User = @idUser";
-            using (SqlCommand command = new SqlCommand(insert, conn))
+            string delete = "DELETE FROM Meet WHERE ID = @id AND ID_User = @idUser";
+            using (SqlCommand command = new SqlCommand(delete, conn))
             {
                 command.Parameters.AddWithValue("@id", meet.ID);
                 command.Parameters.AddWithValue("@idUser", idUser);
