@@ -303,8 +303,8 @@ namespace Server
 
         private String SelectIn(string login, string pass)
         {
-            List<Contact> contact = new List<Contact>();
-            List<Meet> meet = new List<Meet>();
+            List<Contact> contacts = new List<Contact>();
+            List<Meet> meets = new List<Meet>();
             using SqlConnection conn = new SqlConnection(@"Data Source=(localdb)\MSSQLLocalDB;
                 Initial Catalog=Organizer;Integrated Security=True;Pooling=False");
             conn.Open();
@@ -336,13 +336,13 @@ namespace Server
                 {
                     while (reader.Read())
                     {
-                        int iD = reader.GetInt32(0);
+                        int id = reader.GetInt32(0);
                         string name = reader.GetString(2);
                         string vname = reader.GetString(3);
                         string sname = reader.GetString(4);
                         string number = reader.GetString(5);
-                        Contact temp = new Contact(iD, name, vname, sname, number);
-                        contact.Add(temp);
+                        Contact temp = new Contact(id, name, vname, sname, number);
+                        contacts.Add(temp);
                     }
                     reader.Close();
                 }
@@ -356,19 +356,19 @@ namespace Server
                 {
                     while (reader.Read())
                     {
-                        int iD = reader.GetInt32(0);
+                        int id = reader.GetInt32(0);
                         string title = reader.GetString(2);
                         string name = reader.GetString(3);
                         string vname = reader.GetString(4);
                         string date = reader.GetDateTime(5).ToString("yyyy-MM-dd");
-                        Meet temp = new Meet(iD, title, name, vname, date);
-                        meet.Add(temp);
+                        Meet temp = new Meet(id, title, name, vname, date);
+                        meets.Add(temp);
                     }
                     reader.Close();
                 }
                 reader.Close();
             }
-            return JsonConvert.SerializeObject(contact) + "#" + JsonConvert.SerializeObject(meet);
+            return JsonConvert.SerializeObject(contacts) + "#" + JsonConvert.SerializeObject(meets);
         }
 
         private String InsertUser(string login, string pass)
