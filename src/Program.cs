@@ -341,8 +341,7 @@ namespace Server
                         string vname = reader.GetString(3);
                         string sname = reader.GetString(4);
                         string number = reader.GetString(5);
-                        Contact temp = new Contact(id, name, vname, sname, number);
-                        contacts.Add(temp);
+                        contacts.Add(new Contact(id, name, vname, sname, number));
                     }
                     reader.Close();
                 }
@@ -361,8 +360,7 @@ namespace Server
                         string name = reader.GetString(3);
                         string vname = reader.GetString(4);
                         string date = reader.GetDateTime(5).ToString("yyyy-MM-dd");
-                        Meet temp = new Meet(id, title, name, vname, date);
-                        meets.Add(temp);
+                        meets.Add(new Meet(id, title, name, vname, date));
                     }
                     reader.Close();
                 }
@@ -383,9 +381,8 @@ namespace Server
                 SqlDataReader reader = command.ExecuteReader();
                 if (reader.HasRows)
                 {
-                    string temp = "UE#";
                     reader.Close();
-                    return temp;
+                    return "UE#";
                 }
                 reader.Close();
             }
